@@ -32,6 +32,14 @@ namespace ALRINO.PinPoint
             components = new Container();
         }
 
+        // The running installer's window owns the message box; with none found, the box has no
+        // owner, as a desktop-owned box on Windows.
+        private static IWin32Window InstallerWindow()
+        {
+            WindowHandleWrapper owner = new WindowHandleWrapper("PinPoint Astrometric Engine");
+            return owner.Handle == IntPtr.Zero ? null : owner;
+        }
+
         [System.Security.Permissions.SecurityPermission(
             System.Security.Permissions.SecurityAction.Demand)]
         public override void Install(IDictionary stateSaver)
@@ -56,7 +64,7 @@ namespace ALRINO.PinPoint
                         // remove the LE serial number and user from the registry and indicate that the user was a LE.
                         //
                         string strMessage = "Your free PinPoint LE has been upgraded to the full PinPoint package.";
-                        MessageBox.Show(new WindowHandleWrapper( "PinPoint Astrometric Engine"), strMessage, "PinPoint Installer", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                        MessageBox.Show(InstallerWindow(), strMessage, "PinPoint Installer", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                         rk.DeleteValue("Serial");
                         // DeleteValue throws when the value is absent, which would skip recording
                         // WasLE, so User is deleted only when it holds a non-empty string.
@@ -100,7 +108,7 @@ namespace ALRINO.PinPoint
                     // Removing the marker means a later uninstall leaves the registry alone.
                     rk.DeleteValue("WasLE");
                     string strMessage = "You must now re-run the MaxIm DL installer for =Repair=. DO NOT UNINSTALL MAXIM!";
-                    MessageBox.Show(new WindowHandleWrapper("PinPoint Astrometric Engine"), strMessage, "Restore PinPoint LE", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    MessageBox.Show(InstallerWindow(), strMessage, "Restore PinPoint LE", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
             }
             catch (Exception e)
