@@ -68,18 +68,12 @@ namespace ALRINO.PinPoint.Tests
             return captions;
         }
 
-        [Fact]
-        public void InstallUpgradesLE()
+        [Theory]
+        [InlineData("Serial", LESerial, "User", "Someone")]
+        [InlineData("Serial", LESerial)]
+        public void InstallUpgradesLE(params object[] values)
         {
-            SetKey("Serial", LESerial, "User", "Someone");
-            Assert.Equal(new[] { "PinPoint Installer" }, Run(a => a.Install(new Hashtable())));
-            Assert.Equal(new Dictionary<string, object> { { "WasLE", "Yes" } }, Values());
-        }
-
-        [Fact]
-        public void InstallWithNoUserStillRecordsLE()
-        {
-            SetKey("Serial", LESerial);
+            SetKey(values);
             Assert.Equal(new[] { "PinPoint Installer" }, Run(a => a.Install(new Hashtable())));
             Assert.Equal(new Dictionary<string, object> { { "WasLE", "Yes" } }, Values());
         }
@@ -110,8 +104,9 @@ namespace ALRINO.PinPoint.Tests
         public void UninstallChangesNothingWithoutMarker(params object[] values)
         {
             SetKey(values);
+            Dictionary<string, object> before = Values();
             Assert.Empty(Run(a => a.Uninstall(new Hashtable())));
-            Assert.Equal(new Dictionary<string, object> { { (string)values[0], values[1] } }, Values());
+            Assert.Equal(before, Values());
         }
     }
 }
